@@ -1,0 +1,32 @@
+using CommunityToolkit.Maui.Storage;
+using System.Diagnostics.CodeAnalysis;
+using System.Runtime.Versioning;
+using System.Text.Json;
+using Windows.Storage;
+using Windows.System;
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Dispatching;
+using Microsoft.Maui.Devices;
+using Microsoft.Maui.Graphics;
+using Microsoft.UI;
+using Microsoft.UI.Input;
+using Microsoft.UI.Windowing;
+using WinRT.Interop;
+
+namespace MBViewer.Views;
+
+public partial class MainPage : ContentPage
+{
+    /// <summary>
+    /// Selects how a preview plays a track: from the start as usual, or only its ending to check
+    /// how it finishes.
+    /// </summary>
+    private enum PreviewPlayMode
+    {
+        Normal,
+        /// <summary>
+        /// Plays just the ending of the track.
+        /// </summary>
+        TailCheck
+    }
+}
