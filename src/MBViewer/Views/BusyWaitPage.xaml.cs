@@ -5,6 +5,7 @@ using Microsoft.UI.Xaml.Input;
 using System;
 using System.Threading;
 using Windows.System;
+using KeyboardAccelerator = Microsoft.UI.Xaml.Input.KeyboardAccelerator;
 
 namespace MBViewer.Views;
 

@@ -8,10 +8,7 @@ using Microsoft.Maui.Controls;
 using Microsoft.Maui.Dispatching;
 using Microsoft.Maui.Devices;
 using Microsoft.Maui.Graphics;
-using Microsoft.UI;
 using Microsoft.UI.Input;
-using Microsoft.UI.Windowing;
-using WinRT.Interop;
 
 namespace MBViewer.Views;
 

@@ -1,5 +1,3 @@
-using WinRT;
-
 namespace MBViewer.Services
 {
     public interface IWindowService
