@@ -1,4 +1,5 @@
 using CommunityToolkit.Maui.Storage;
+using MBViewer.ViewModels;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.Versioning;
 using System.Text.Json;
@@ -14,6 +15,12 @@ namespace MBViewer.Views;
 
 public partial class MainPage : ContentPage
 {
+    public MainPage(MainPageViewModel vm)
+    {
+        InitializeComponent();
+        BindingContext = vm;
+    }
+
     /// <summary>
     /// Selects how a preview plays a track: from the start as usual, or only its ending to check
     /// how it finishes.
