@@ -1,3 +1,4 @@
+using MBViewer.Services;
 using MBViewer.ViewModels;
 using MBViewer.Views;
 
@@ -10,6 +11,8 @@ public static class MauiProgram
         var builder = MauiApp.CreateBuilder();
         builder.UseMauiApp<App>();
 
+        builder.Services.AddSingleton<IZipCacheService, ZipCacheService>();
+        builder.Services.AddSingleton<IWindowService, WindowService>();
         builder.Services.AddSingleton<MainPageViewModel>();
         builder.Services.AddSingleton<MainPage>();
 

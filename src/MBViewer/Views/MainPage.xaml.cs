@@ -1,4 +1,5 @@
 using CommunityToolkit.Maui.Storage;
+using MBViewer.Services;
 using MBViewer.ViewModels;
 using System.Diagnostics.CodeAnalysis;
 using System.Runtime.Versioning;
@@ -15,10 +16,28 @@ namespace MBViewer.Views;
 
 public partial class MainPage : ContentPage
 {
-    public MainPage(MainPageViewModel vm)
+    private readonly IZipCacheService _zipCache;
+    private readonly IWindowService _windows;
+
+    public MainPage(MainPageViewModel vm, IZipCacheService zipCache, IWindowService windows)
     {
         InitializeComponent();
         BindingContext = vm;
+        _zipCache = zipCache;
+        _windows = windows;
+    }
+
+    protected override void OnParentSet()
+    {
+        base.OnParentSet();
+        if (Parent is Window window)
+            window.Destroying += OnMainWindowDestroying;
+    }
+
+    private void OnMainWindowDestroying(object? sender, EventArgs e)
+    {
+        _windows.CloseAllViewers();
+        _zipCache.CleanupAll();
     }
 
     /// <summary>
