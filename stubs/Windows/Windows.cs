@@ -12,9 +12,7 @@ namespace Windows.System
     public enum VirtualKey
     {
         None = 0,
-        Enter = 13,
         Escape = 27,
-        Space = 32,
     }
 }
 

@@ -18,11 +18,12 @@ public class AudioPlayerTests : IDisposable
     }
 
     [Fact]
-    public async Task A_file_that_cannot_be_read_as_audio_loads_nothing()
+    public async Task A_file_that_cannot_be_read_as_audio_unloads_the_last_one_and_loads_nothing()
     {
         var path = Path.Combine(_folder, "notes.mp3");
         File.WriteAllText(path, "not audio");
         using var player = new AudioPlayer();
+        Assert.True(await player.LoadFileAsync(TestFiles.Wav(_folder, "a.wav", 1)));
 
         Assert.False(await player.LoadFileAsync(path));
         Assert.False(player.IsLoaded);
