@@ -48,6 +48,7 @@ namespace MBViewer.Services
         {
             var files = new List<ZipExtractedFile>();
             using var archive = ZipFile.OpenRead(zipPath);
+            Directory.CreateDirectory(folder);
             foreach (var entry in archive.Entries)
             {
                 cancellationToken.ThrowIfCancellationRequested();
@@ -55,7 +56,6 @@ namespace MBViewer.Services
                     continue;
 
                 // The entry's folders are dropped and a number keeps same-named entries apart.
-                Directory.CreateDirectory(folder);
                 var filePath = Path.Combine(folder, $"{files.Count:D4}_{entry.Name}");
                 entry.ExtractToFile(filePath);
                 files.Add(new ZipExtractedFile(entry.FullName, filePath));

@@ -20,6 +20,8 @@ public partial class MainPage : ContentPage
     private static readonly HashSet<string> ImageExtensions = new(StringComparer.OrdinalIgnoreCase)
         { ".jpg", ".jpeg", ".png", ".gif", ".bmp", ".webp" };
     private static readonly HashSet<string> AudioExtensions = new(StringComparer.OrdinalIgnoreCase) { ".wav", ".mp3" };
+    private static readonly HashSet<string> ListedExtensions =
+        new(ImageExtensions.Concat(AudioExtensions), StringComparer.OrdinalIgnoreCase);
     private const double TailCheckSeconds = 10;
 
     private readonly MainPageViewModel _vm;
@@ -85,11 +87,10 @@ public partial class MainPage : ContentPage
 
     private async Task<List<MainPageViewModel.ThumbItem>?> ExtractFolderAsync(string folder, CancellationToken ct)
     {
-        var allowed = new HashSet<string>(ImageExtensions.Concat(AudioExtensions), StringComparer.OrdinalIgnoreCase);
         var items = new List<MainPageViewModel.ThumbItem>();
         foreach (var zipPath in Directory.GetFiles(folder, "*.zip").Order(StringComparer.OrdinalIgnoreCase))
         {
-            foreach (var file in await _zipCache.GetOrExtractAsync(zipPath, allowed, ct))
+            foreach (var file in await _zipCache.GetOrExtractAsync(zipPath, ListedExtensions, ct))
                 items.Add(new(file.EntryName, file.FilePath, ImageExtensions.Contains(Path.GetExtension(file.FilePath))));
         }
         return items;
