@@ -16,15 +16,17 @@ namespace Microsoft.UI.Xaml
     {
         private readonly HashSet<uint> _captures = new();
         private bool _leftButtonPressed;
+        private Point _position;
 
         public event PointerEventHandler? PointerPressed;
         public event PointerEventHandler? PointerMoved;
         public event PointerEventHandler? PointerReleased;
-        // Nothing here cancels a pointer or takes a capture away, so these two are never raised.
+        // Nothing here cancels a pointer, so this one is never raised.
 #pragma warning disable CS0067
         public event PointerEventHandler? PointerCanceled;
-        public event PointerEventHandler? PointerCaptureLost;
 #pragma warning restore CS0067
+        /// <summary>Raised when a capture that this element holds is released, as on Windows.</summary>
+        public event PointerEventHandler? PointerCaptureLost;
 
         public IList<KeyboardAccelerator> KeyboardAccelerators { get; } = new List<KeyboardAccelerator>();
 
@@ -39,24 +41,36 @@ namespace Microsoft.UI.Xaml
             return true;
         }
 
-        public void ReleasePointerCapture(Pointer value) => _captures.Remove(value.PointerId);
+        public void ReleasePointerCapture(Pointer value)
+        {
+            if (_captures.Remove(value.PointerId))
+                PointerCaptureLost?.Invoke(this, new PointerRoutedEventArgs(_position, _leftButtonPressed));
+        }
 
-        public void ReleasePointerCaptures() => _captures.Clear();
+        // The stand-in has one pointer, the mouse.
+        public void ReleasePointerCaptures() => ReleasePointerCapture(new Pointer());
 
         // ---- The devices ----
         public void PressPointer(double x, double y)
         {
             _leftButtonPressed = true;
-            PointerPressed?.Invoke(this, new PointerRoutedEventArgs(new Point(x, y), true));
+            _position = new Point(x, y);
+            PointerPressed?.Invoke(this, new PointerRoutedEventArgs(_position, true));
         }
 
-        public void MovePointer(double x, double y) =>
-            PointerMoved?.Invoke(this, new PointerRoutedEventArgs(new Point(x, y), _leftButtonPressed));
+        public void MovePointer(double x, double y)
+        {
+            _position = new Point(x, y);
+            PointerMoved?.Invoke(this, new PointerRoutedEventArgs(_position, _leftButtonPressed));
+        }
 
         public void ReleasePointer(double x, double y)
         {
             _leftButtonPressed = false;
-            PointerReleased?.Invoke(this, new PointerRoutedEventArgs(new Point(x, y), false));
+            _position = new Point(x, y);
+            PointerReleased?.Invoke(this, new PointerRoutedEventArgs(_position, false));
+            // Letting go of the button ends a capture that the element still holds.
+            ReleasePointerCaptures();
         }
 
         /// <summary>Invokes the accelerators of this element for the key, until one handles it.</summary>

@@ -413,11 +413,14 @@ public sealed class SeekSlider : ContentView
             catch { }
         }
 
-        EndWinDrag(e.Pointer);
+        // A drag that a release has already ended, whose capture is lost with it, is not ended twice.
+        if (_isDragging) EndWinDrag(e.Pointer);
     }
 
     private void EndWinDrag(Microsoft.UI.Xaml.Input.Pointer pointer)
     {
+        // Cleared before the captures are released, as releasing them raises PointerCaptureLost.
+        _isDragging = false;
         if (_platformView != null)
         {
             try
@@ -432,7 +435,6 @@ public sealed class SeekSlider : ContentView
             catch { /* ignore */ }
         }
 
-        _isDragging = false;
         // Zero marks that no pointer is tracked. Moves are already blocked because _isDragging is
         // false.
         _capturedPointerId = 0;
