@@ -83,7 +83,10 @@ internal sealed class AudioPlayer : IDisposable
             // below leaves nothing loaded and returns false.
             DisposeInputInternal();
 
-            var file = await StorageFile.GetFileFromPathAsync(path);
+            // A file that is missing or cannot be accessed is a failed open too.
+            StorageFile file;
+            try { file = await StorageFile.GetFileFromPathAsync(path); }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { return false; }
             var inputResult = await _graph!.CreateFileInputNodeAsync(file);
             if (inputResult.Status != AudioFileNodeCreationStatus.Success || inputResult.FileInputNode is null)
                 return false;
@@ -182,6 +185,8 @@ internal sealed class AudioPlayer : IDisposable
         if (graphResult.Status != AudioGraphCreationStatus.Success || graphResult.Graph is null)
             throw new InvalidOperationException($"AudioGraph creation failed ({graphResult.Status}).");
 
+        // A graph left by an earlier output failure is not reused, so it is disposed here.
+        _graph?.Dispose();
         _graph = graphResult.Graph;
 
         var outputResult = await _graph.CreateDeviceOutputNodeAsync();
