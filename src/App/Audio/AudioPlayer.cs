@@ -62,7 +62,7 @@ internal sealed class AudioPlayer : IDisposable
         if (string.IsNullOrWhiteSpace(path))
             return false;
 
-        // One caller at a time may create the graph or swap the input. Play, Stop2, Seek and
+        // One caller at a time may create the graph or swap the input. Play, Stop, Seek and
         // Volume do not take this gate.
         await _gate.WaitAsync(cancellationToken).ConfigureAwait(false);
         try
@@ -127,7 +127,7 @@ internal sealed class AudioPlayer : IDisposable
         catch { /* already running */ }
     }
 
-    public void Stop2()
+    public void Stop()
     {
         try { _input?.Stop(); } catch { /* not running */ }
         _isPlaying = false;

@@ -156,7 +156,7 @@ public partial class MainPage : ContentPage
 
     private void ShowPreviewStopped()
     {
-        _audio.Stop2();
+        _audio.Stop();
         _positionTimer.Stop();
         PreviewStatusLabel.Text = "停止中";
     }
