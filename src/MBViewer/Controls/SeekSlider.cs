@@ -426,11 +426,10 @@ public sealed class SeekSlider : ContentView
             try
             {
                 // Release all captured pointers for this UI element
-                var element = _platformView;
                 // The given pointer is released first, then every remaining capture on the
                 // element, so no stale capture survives the end of a drag.
-                element.ReleasePointerCapture(pointer);
-                element.ReleasePointerCaptures();
+                _platformView.ReleasePointerCapture(pointer);
+                _platformView.ReleasePointerCaptures();
             }
             catch { /* ignore */ }
         }
