@@ -1,12 +1,14 @@
+using MBViewer.ViewModels;
+
 namespace MBViewer.Services
 {
     public interface IWindowService
     {
-        void OpenViewer(global::MBViewer.ViewModels.MainPageViewModel vm);
+        void OpenViewer(MainPageViewModel vm);
         /// <summary>
         /// Returns false when no viewer is open to switch, letting the caller open a new one.
         /// </summary>
-        bool TrySwitchLastViewerTo(global::MBViewer.ViewModels.MainPageViewModel.ThumbItem item);
+        bool TrySwitchLastViewerTo(MainPageViewModel.ThumbItem item);
         void CloseAllViewers();
     }
 }
